@@ -440,7 +440,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
             for (int index = 0; index < aCommands.Length; ++index)
             {
                 if (!aResponse[index].StartsWith("ERROR 11:Unknown command."))
-                    Console.Write("{0}\t{1}", aCommands[index], aResponse[index]);
+                    Console.WriteLine("{0}\t{1}", aCommands[index], aResponse[index]);
             }
         }
         #endregion
