@@ -317,7 +317,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
                 m_DC2100.Connect();
             }
 
-            // Success is judged by the link state, not by an exception from Connect.
+            // Success is judged by the link state; a port that cannot be opened throws from Connect.
             return m_DC2100.IsConnected;
         }
 

@@ -61,7 +61,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
         #endregion
         #region Open
         /// <summary>
-        /// Open the COM port (catching any exceptions)
+        /// Open the COM port (passing any failure on to the caller)
         /// and set up the finalisation
         /// </summary>
         public new void Open()
@@ -70,11 +70,11 @@ namespace JalviRel.DeviceInterface.ThorLabs
             {
                 base.Open();
                 // Stops the stream's finalizer while the port is open; Dispose re-registers it.
-                // Open swallows every failure, so callers must check IsOpen.
                 System.GC.SuppressFinalize(this.BaseStream);
             }
             catch
             {
+                throw;
             }
         }
         #endregion
@@ -129,8 +129,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
             try
             {
                 comPort = new SerialPortFixed(comPortName, 115200, Parity.None, 8, StopBits.One);
-                // Open does not throw, so a failed open leaves IsConnected false and ClearBuffers
-                // does nothing.
+                // A failed open throws, and the catch below reports it.
                 comPort.Open();
                 comPort.Handshake = Handshake.RequestToSend;
                 comPort.ReadTimeout = 1000;
@@ -240,7 +239,8 @@ namespace JalviRel.DeviceInterface.ThorLabs
 
                 // if result is "ERROR 11:Unknown command."
                 // then read an extra line (for the result of the actual command)
-                if (result.StartsWith("ERROR 11:Unknown command."))
+                if (result.StartsWith("ERROR 11:Unknown command.") &&
+                    !sCommand.EndsWith("?"))
                 {
                     // The extra line is dropped; the caller still receives the error line. If no
                     // second line arrives within 1000 ms, the timeout surfaces as

@@ -158,7 +158,7 @@ namespace JalviRel.DeviceInterface.ThorLabs.Tests
             Assert.Equal(22, ((DC2100Settings)m_Device.Settings).CommPort);
 
             DeviceUserMsgException ex = Assert.Throws<DeviceUserMsgException>(() => m_Device.Connect());
-            Assert.Equal("Failed to connect to LED Driver.", ex.Message);
+            Assert.StartsWith("Error opening COM port: ", ex.Message);
             Assert.False(m_Device.IsConnected);
         }
 
