@@ -343,37 +343,37 @@ namespace JalviRel.DeviceInterface.ThorLabs
                     // If the manufacturer reply is not the expected string, the buffers may hold
                     // stale replies, so they are flushed and the batch is read once more. The
                     // second result is not checked.
-                    if (!responses["H?"].Equals(@"Thorlabs GmbH"))
+                    if (!responses[DC2100.CMD_INFO_MANUF].Equals(DC2100.MANUFACTURER))
                     {
                         m_DC2100.ClearBuffers();
                         responses = m_DC2100.GetInstrumentInformation();
                     }
 
-                    m_Settings.Model = responses["N?"];
+                    m_Settings.Model = responses[DC2100.CMD_INFO_MODEL];
                     try
                     {
                         // An unparsable calibration date falls back to 1 January 2000 so the rest
                         // of the information still loads.
-                        m_Settings.CalibrationDate = DateTime.Parse(responses["CD?"], CultureInfo.InvariantCulture);
+                        m_Settings.CalibrationDate = DateTime.Parse(responses[DC2100.CMD_INFO_CAL_DATE], CultureInfo.InvariantCulture);
                     }
                     catch (FormatException)
                     {
                         m_Settings.CalibrationDate = new DateTime(2000, 1, 1);
                     }
-                    m_Settings.SerialNumber = responses["S?"];
+                    m_Settings.SerialNumber = responses[DC2100.CMD_INFO_SERIAL];
 
-                    m_Settings.LedWavelength = responses["WL?"];
-                    m_Settings.LedModel = responses["HN?"];
-                    m_Settings.LedSerialNumber = responses["HS?"];
-                    m_Settings.MaxCurrent = GetCurrentFromString(responses["ML?"]);
-                    m_Settings.UserCurrentLimit = GetCurrentFromString(responses["L?"]);
+                    m_Settings.LedWavelength = responses[DC2100.CMD_INFO_LED_WAVELENGTH];
+                    m_Settings.LedModel = responses[DC2100.CMD_INFO_LED_MODEL];
+                    m_Settings.LedSerialNumber = responses[DC2100.CMD_INFO_LED_SERIAL];
+                    m_Settings.MaxCurrent = GetCurrentFromString(responses[DC2100.CMD_GET_LED_MAX_CURRENT]);
+                    m_Settings.UserCurrentLimit = GetCurrentFromString(responses[DC2100.CMD_GET_USER_MAX_CURRENT]);
                     param = m_Parameters[0];
                     try
                     {
                         // The device's own current is loaded without validating it against the
                         // user limit and without sending it back.
                         m_bIgnoreSetPointChange = true;
-                        param.SetPoint = GetCurrentFromString(responses["CC?"]);
+                        param.SetPoint = GetCurrentFromString(responses[DC2100.CMD_GET_LED_CONST_CURRENT]);
                     }
                     finally
                     {
@@ -382,13 +382,13 @@ namespace JalviRel.DeviceInterface.ThorLabs
 
                     // An output flag of "0" means Off, whatever the drive mode is. A drive mode
                     // other than constant or external leaves LedMode unchanged.
-                    if (responses["O?"]=="0")
+                    if (responses[DC2100.CMD_GET_LED_ENABLE]=="0")
                     {
                         m_Settings.LedMode = DsscDevices.ELedMode.Off;
                     }
                     else
                     {
-                        int driveMode = int.Parse(responses["M?"], CultureInfo.InvariantCulture);
+                        int driveMode = int.Parse(responses[DC2100.CMD_GET_DRIVE_MODE], CultureInfo.InvariantCulture);
                         switch((DC2100.EDriveMode)driveMode)
                         {
                             case DC2100.EDriveMode.Constant:
