@@ -241,18 +241,16 @@ namespace JalviRel.DeviceInterface.ThorLabs
                 // so the output is never switched off.
                 if (m_eDriveMode == EDriveMode.Constant)
                 {
-                    String[] newCommands = { String.Format(CMD_SET_LED_CONST_CURRENT, current) };
-                    commands = newCommands;
+                    commands = new String[] { String.Format(CMD_SET_LED_CONST_CURRENT, current) };
                 }
                 else
                 {
                     // To avoid glitches only switch LED back on when we have finished changing settings.
-                    String[] newCommands = { String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.Off),
-                                             String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.Constant),
-                                             String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.Constant),
-                                             String.Format(CMD_SET_LED_CONST_CURRENT, current),
-                                             String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.On)};
-                    commands = newCommands;
+                    commands = new String[] { String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.Off),
+                                              String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.Constant),
+                                              String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.Constant),
+                                              String.Format(CMD_SET_LED_CONST_CURRENT, current),
+                                              String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.On)};
                 }
 
                 String[] values = m_Comms.SendCommands(commands);
@@ -281,11 +279,10 @@ namespace JalviRel.DeviceInterface.ThorLabs
                 if (m_eDriveMode != EDriveMode.External)
                 {
                     // To avoid glitches only switch LED back on when we have finished changing settings.
-                    String[] newCommands = { String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.Off),
-                                             String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.External),
-                                             String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.External),
-                                             String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.On)};
-                    commands = newCommands;
+                    commands = new String[] { String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.Off),
+                                              String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.External),
+                                              String.Format(CMD_SET_DRIVE_MODE, (int)EDriveMode.External),
+                                              String.Format(CMD_SET_LED_ENABLE, (int)ELedEnabled.On)};
 
                     String[] values = m_Comms.SendCommands(commands);
                     CheckResponses(commands, values); 

@@ -278,13 +278,8 @@ namespace JalviRel.DeviceInterface.ThorLabs
         /// </summary>
         public IDictionary<string, string> Search()
         {
-            Dictionary<string, string> results = new Dictionary<string, string>();
-
             // Keys and values come as SetupDiWrap returns them for ports matching the given name.
-            // The empty dictionary created above is replaced.
-            results = SetupDiWrap.GetComPorts(@"DC2100");
-
-            return results;
+            return SetupDiWrap.GetComPorts(@"DC2100");
         }
 
         #endregion
@@ -417,8 +412,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
             // Replies are integer counts. A non-numeric reply throws FormatException, which
             // Initialise either logs or rethrows.
             int counts = int.Parse(sValue, CultureInfo.InvariantCulture);
-            double current = FromCounts(counts);
-            return current;
+            return FromCounts(counts);
         }
 
  
