@@ -66,16 +66,9 @@ namespace JalviRel.DeviceInterface.ThorLabs
         /// </summary>
         public new void Open()
         {
-            try
-            {
-                base.Open();
-                // Stops the stream's finalizer while the port is open; Dispose re-registers it.
-                System.GC.SuppressFinalize(this.BaseStream);
-            }
-            catch
-            {
-                throw;
-            }
+            base.Open();
+            // Stops the stream's finalizer while the port is open; Dispose re-registers it.
+            System.GC.SuppressFinalize(this.BaseStream);
         }
         #endregion
         #region Dispose
