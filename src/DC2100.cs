@@ -418,13 +418,13 @@ namespace JalviRel.DeviceInterface.ThorLabs
             String[] responses = m_Comms.SendCommands(commands.ToArray());
             LogResponses(commands.ToArray(), responses);
 
-            for (char get = 'a'; get <= 'z'; get++)
+            for (char first = 'a'; first <= 'z'; first++)
             {
                 commands = new List<String>();
 
                 for (char i = 'a'; i <= 'z'; i++)
                 {
-                    commands.Add(String.Format("{0}{1}?", get, i));
+                    commands.Add(String.Format("{0}{1}?", first, i));
                 }
                 responses = m_Comms.SendCommands(commands.ToArray());
                 LogResponses(commands.ToArray(), responses);
@@ -432,12 +432,12 @@ namespace JalviRel.DeviceInterface.ThorLabs
             }
         }
 
-        private static void LogResponses(String[] aCommands, String[] aResponse)
+        private static void LogResponses(String[] aCommands, String[] aResponses)
         {
             for (int index = 0; index < aCommands.Length; ++index)
             {
-                if (!aResponse[index].StartsWith("ERROR 11:Unknown command."))
-                    Console.WriteLine("{0}\t{1}", aCommands[index], aResponse[index]);
+                if (!aResponses[index].StartsWith("ERROR 11:Unknown command."))
+                    Console.WriteLine("{0}\t{1}", aCommands[index], aResponses[index]);
             }
         }
         #endregion

@@ -253,7 +253,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
         }
 
         /// <summary>
-        /// Raises the SetPointReachag event.
+        /// Raises the SetPointReached event.
         /// </summary>
         /// <param name="e"> The data of the event.</param>
         protected void OnSetPointReached(EventArgs e)

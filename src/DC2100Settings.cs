@@ -161,7 +161,7 @@ namespace JalviRel.DeviceInterface.ThorLabs
         /// <summary>
         /// Holds DateTime.MaxValue until a calibration date is assigned.
         /// </summary>
-        private DateTime m_sCalibrationDate = DateTime.MaxValue;
+        private DateTime m_CalibrationDate = DateTime.MaxValue;
         /// <summary>
         /// The Calibration Date of the LED driver
         /// </summary>
@@ -171,12 +171,12 @@ namespace JalviRel.DeviceInterface.ThorLabs
         [DisplayName("3. Calibration Date"), Description("The Calibration Date of the LED driver")]
         public DateTime CalibrationDate
         {
-            get { return m_sCalibrationDate; }
+            get { return m_CalibrationDate; }
             internal set
             {
                 string name = "CalibrationDate";
                 this.BeforePropertySet(value, name);
-                m_sCalibrationDate = value;
+                m_CalibrationDate = value;
                 this.AfterPropertySet(name);
             }
         }
