@@ -49,7 +49,7 @@ namespace JalviRel.DeviceInterface.ThorLabs.Tests
             return m_Sim.Received.Skip(count).ToArray();
         }
 
-        #region Jobs
+        #region Searching, connecting and driving the LED
 
         [Fact]
         public void SearchListsThePortAndSetAddressTakesIt()
